@@ -224,7 +224,8 @@ internal class SetupForm : Form
     // Shortcut via WScript.Shell late binding, so no COM interop assembly is needed.
     static void Shortcut(string lnk, string target, string workDir)
     {
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
+        // Where the program carries a stand-in (stubs/, off Windows), it takes the COM object's place.
+        Type t = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell");
         object shell = Activator.CreateInstance(t);
         object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
         Type shortcutType = sc.GetType();
