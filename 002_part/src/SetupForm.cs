@@ -61,9 +61,9 @@ internal class SetupForm : Form
         var back = new GlassBack { Size = new Size(540, 410) };
         var logo = new ImageBox { Bounds = new Rectangle(30, 28, 76, 76) };
         try { logo.Img = Image.FromStream(Res("logo.png")); } catch { }
-        var t1 = new Label { Text = AppName, Location = new Point(122, 32), AutoSize = true, Font = new Font("Segoe UI Semibold", 18f) };
-        var t2 = new Label { Text = "Version " + Version + "  ·  " + Publisher, Location = new Point(125, 74), AutoSize = true, ForeColor = Color.DimGray };
-        var l1 = new Label { Text = "Install to:", Location = new Point(30, 136), AutoSize = true };
+        var title = new Label { Text = AppName, Location = new Point(122, 32), AutoSize = true, Font = new Font("Segoe UI Semibold", 18f) };
+        var byline = new Label { Text = "Version " + Version + "  ·  " + Publisher, Location = new Point(125, 74), AutoSize = true, ForeColor = Color.DimGray };
+        var dirLabel = new Label { Text = "Install to:", Location = new Point(30, 136), AutoSize = true };
         tbDir = new TextBox { Bounds = new Rectangle(30, 162, 384, 24), Text = DefaultDir };
         btnBrowse = new GlassButton { Bounds = new Rectangle(426, 158, 84, 30), Text = "Browse..." };
         cbDesktop = new GlassCheck(false) { Bounds = new Rectangle(30, 204, 320, 24), Text = "Create a desktop shortcut", Checked = true };
@@ -73,11 +73,11 @@ internal class SetupForm : Form
         status = new Label { Bounds = new Rectangle(30, 328, 480, 20), ForeColor = Color.DimGray, Text = "Ready to install." };
         btnCancel = new GlassButton { Bounds = new Rectangle(270, 360, 100, 36), Text = "Cancel" };
         btnInstall = new GlassButton(GlassStyle.Primary) { Bounds = new Rectangle(380, 360, 130, 36), Text = "Install", Font = new Font("Segoe UI Semibold", 10f) };
-        foreach (var c in new Control[] { logo, t1, t2, l1, tbDir, btnBrowse, cbDesktop, cbLaunch, note, bar, status, btnCancel, btnInstall })
+        foreach (var c in new Control[] { logo, title, byline, dirLabel, tbDir, btnBrowse, cbDesktop, cbLaunch, note, bar, status, btnCancel, btnInstall })
             back.Controls.Add(c);
         // These controls are grouped into one card drawn by the backdrop; the header, progress bar
         // and buttons sit outside it.
-        back.Cards.Add(new Control[] { l1, tbDir, btnBrowse, cbDesktop, cbLaunch, note });
+        back.Cards.Add(new Control[] { dirLabel, tbDir, btnBrowse, cbDesktop, cbLaunch, note });
         // Scaling must run after all children are added, or controls added later would keep their
         // unscaled 96 DPI bounds.
         back.Scale(new SizeF(Theme.K, Theme.K));
