@@ -50,7 +50,7 @@ internal class SetupForm : Form
         FormBorderStyle = FormBorderStyle.FixedSingle;
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
-        BackColor = Color.FromArgb(10, 13, 22);
+        BackColor = Theme.Backdrop;
         AutoScaleMode = AutoScaleMode.None;
         // Theme.K gets the screen DPI divided by 96, e.g. 1.5 at 144 DPI, and back.Scale below
         // multiplies every layout rectangle by it.
@@ -137,7 +137,7 @@ internal class SetupForm : Form
         {
             string err = null;
             // The 0 to 1 fraction is scaled to the bar's 0 to 1000 range, e.g. 0.25 becomes 250.
-            try { Install(dir, desktop, delegate(double f) { BeginInvoke((Action)delegate { bar.Value = (int)(f * 1000); }); }); }
+            try { Install(dir, desktop, delegate(double f) { BeginInvoke((Action)delegate { bar.Value = (int)(f * bar.Maximum); }); }); }
             catch (Exception ex) { err = ex.Message; }
             BeginInvoke((Action)delegate
             {
@@ -151,7 +151,7 @@ internal class SetupForm : Form
                     return;
                 }
                 done = true;
-                bar.Value = 1000;
+                bar.Value = bar.Maximum;
                 status.Text = "AMedia Converter is installed. Find it in the Start menu" + (desktop ? " or on your desktop." : ".");
                 btnInstall.Text = "Finish";
                 btnInstall.Enabled = true;
